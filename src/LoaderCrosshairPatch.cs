@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using HarmonyLib;
 using RoR2;
+using RoR2.Projectile;
 using RoR2.UI;
 using UnityEngine;
 using UnityEngine.Events;
@@ -424,7 +425,7 @@ public sealed class LoaderCrosshairPatch : SkillPatch
                 rulerEquivalent,
                 rulerFix,
                 rulerPresentNow,
-                fixedStuckGraceSeconds: HookInteractionWindowSeconds);
+                stuckGraceSeconds: HookInteractionWindowSeconds);
             double reach = PredictionMath.HookRangeMeters(
                 d.MaxTravelDistance,
                 m,
@@ -501,7 +502,7 @@ public sealed class LoaderCrosshairPatch : SkillPatch
                     continue;
                 }
 
-                var grapple = prefab.GetComponent<Projectile.ProjectileGrappleController>();
+                var grapple = prefab.GetComponent<ProjectileGrappleController>();
                 if (grapple == null)
                 {
                     continue;
@@ -515,7 +516,7 @@ public sealed class LoaderCrosshairPatch : SkillPatch
                     continue;
                 }
 
-                var simple = prefab.GetComponent<Projectile.ProjectileSimple>();
+                var simple = prefab.GetComponent<ProjectileSimple>();
                 var collider = prefab.GetComponent<SphereCollider>();
                 found.Add(new HookRangeData
                 {

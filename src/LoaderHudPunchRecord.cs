@@ -28,7 +28,7 @@ namespace RoR2LatencyMod
         /// </summary>
         const string CountKey = "HUD_PunchRecord_Count";
         /// <summary>
-        /// Harmony id used by UnpatchSelf in ShutdownHooks, so it must stay unique to these two
+        /// Harmony id used by UnpatchAll in ShutdownHooks, so it must stay unique to these two
         /// postfixes.
         /// </summary>
         const string HarmonyId = "com.brirovel.ror2latency.LoaderHud.PunchRecord";
@@ -99,7 +99,7 @@ namespace RoR2LatencyMod
             try
             {
                 BaseSwingChargedFist.onHitAuthorityGlobal -= OnChargedFistHit;
-                harmony?.UnpatchSelf();
+                harmony?.UnpatchAll(HarmonyId);
             }
             catch (Exception exception)
             {
