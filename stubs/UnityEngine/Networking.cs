@@ -16,11 +16,21 @@ namespace UnityEngine.Networking
     {
     }
 
+    // Each identity, copies included, gets its own net id.
     public sealed class NetworkIdentity : Behaviour
     {
+        private static uint lastNetId;
+
+        public NetworkIdentity()
+        {
+            ResetLife();
+        }
+
         public bool hasAuthority { get; set; }
         public bool localPlayerAuthority { get; set; }
-        public NetworkInstanceId netId { get; set; }
+        public NetworkInstanceId netId { get; private set; }
+
+        internal override void ResetLife() => netId = new NetworkInstanceId(++lastNetId);
     }
 
     public sealed class NetworkClient
