@@ -23,3 +23,46 @@ public class LoadTests
         }
     }
 }
+
+public class SkillPatchTests
+{
+    private sealed class ProbePatch(string name, bool failInstall, DiagLog diag) : SkillPatch(name, PatchSide.Client, () => true, diag)
+    {
+        protected override void Install()
+        {
+            if (failInstall)
+            {
+                throw new System.InvalidOperationException("boom");
+            }
+        }
+
+        public bool GuardThenShouldRun(System.Action action)
+        {
+            Guard(action);
+            return ShouldRun();
+        }
+    }
+
+    // A failing install leaves the others going; an exception in a hook trips only that patch,
+    // is logged once, and never reaches the caller.
+    [Fact]
+    public void FailuresStayInsideTheirOwnPatch()
+    {
+        var warnings = new System.Collections.Generic.List<string>();
+        var diag = new DiagLog(null, warnings.Add, () => 0d);
+        var failing = new ProbePatch("Failing", true, diag);
+        var working = new ProbePatch("Working", false, diag);
+        var lines = new System.Collections.Generic.List<string>();
+        new SkillPatchInstaller(lines.Add, () => true, [failing, working]).InstallAll();
+        Assert.Equal("failed (InvalidOperationException: boom)", failing.InstallStatus);
+        Assert.Equal("installed", working.InstallStatus);
+        Assert.Equal(3, lines.Count);
+        Assert.False(failing.GuardThenShouldRun(() => { }));
+
+        Assert.True(working.GuardThenShouldRun(() => { }));
+        Assert.False(working.GuardThenShouldRun(() => throw new System.ArgumentException("bad")));
+        Assert.False(working.GuardThenShouldRun(() => throw new System.ArgumentException("again")));
+        Assert.True(working.IsTripped);
+        Assert.Equal(["Working: tripped, staying vanilla for the rest of the session (ArgumentException: bad)."], warnings);
+    }
+}
