@@ -16,7 +16,24 @@ namespace UnityEngine
         private int instanceId = ++nextInstanceId;
         private bool destroyed;
 
-        public string name { get; set; }
+        private string objectName;
+
+        // A component's name is its GameObject's.
+        public string name
+        {
+            get => this is Component component && component.gameObject is GameObject owner ? owner.name : objectName;
+            set
+            {
+                if (this is Component component && component.gameObject is GameObject owner)
+                {
+                    owner.name = value;
+                }
+                else
+                {
+                    objectName = value;
+                }
+            }
+        }
 
         internal virtual bool IsDestroyed => destroyed;
 
