@@ -44,7 +44,7 @@ namespace RoR2LatencyMod
         /// <summary>
         /// Moves current toward target by 1 - e^(-rate x delta), so the approach is the same at
         /// any frame rate. For example, rate 12 over 0.1 s covers 70% of the gap. A non-positive
-        /// or non-finite delta or rate takes no step.
+        /// or non-finite delta, or a rate that is not positive, takes no step.
         /// </summary>
         public static double DampToward(double current, double target, double rate, double deltaSeconds)
         {
