@@ -2,9 +2,9 @@
 // ProxyShieldDash while its dash vehicle, a seat with its own state machine, runs a
 // VehicleShieldDash (moving along forwardVelocityCurve where it has authority) and then
 // VehicleShieldDashExit, which snaps its authority passenger to the vehicle's position when the
-// seat lets the passenger go. The proxy plays its feedback once the vehicle's dash state is seen
-// and returns to Main once the seat has let it go; the prep charge hands its dash timing to the
-// next dash state.
+// seat lets the passenger go (a client receives the exit with the passenger and the position the
+// server sent). The proxy plays its feedback once the vehicle's dash state is seen and returns to
+// Main once the seat has let it go; the prep charge hands its dash timing to the next dash state.
 using System.Runtime.CompilerServices;
 using RoR2;
 using UnityEngine;
@@ -119,12 +119,28 @@ namespace EntityStates.Enforcer
         private CharacterBody passengerBody;
         private bool hasPlayedExitAnimation;
 
+        public VehicleShieldDashExit()
+        {
+        }
+
+        // Host side: the exit as a client receives it, with the passenger and the vehicle position
+        // the server sent.
+        public VehicleShieldDashExit(CharacterBody passengerBody, Vector3 vehicleAuthorityPosition)
+        {
+            this.passengerBody = passengerBody;
+            this.vehicleAuthorityPosition = vehicleAuthorityPosition;
+        }
+
         public override void OnEnter()
         {
             base.OnEnter();
-            vehicleAuthorityPosition = transform.position;
             VehicleSeat seat = GetComponent<VehicleSeat>();
-            passengerBody = seat ? seat.currentPassengerBody : null;
+            if (!passengerBody)
+            {
+                vehicleAuthorityPosition = transform.position;
+                passengerBody = seat ? seat.currentPassengerBody : null;
+            }
+
             if (!passengerBody)
             {
                 return;
