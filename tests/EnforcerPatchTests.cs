@@ -150,6 +150,16 @@ public class EnforcerPatchTests
         Assert.Contains(Host.Lines().Skip(from), line => line.Contains("EnforcerLocalEnd: vanilla exit absorbed"));
     });
 
+    [Fact]
+    public void LocalEndWithoutASeatStillSendsTheBodyToMain() => Run(() =>
+    {
+        CharacterBody body = Enforcer(new Vector3(7000f, 0f, 0f));
+        EntityStateMachine machine = Dash(body).outer;
+        Host.Run(0.65f);
+        Assert.IsType<Idle>(machine.state);
+        Assert.Equal(5.13f, body.transform.position.z, 2);
+    }, feedback: false);
+
     // Runs a test with a 0.2 s round trip and the Enforcer patches switched as asked, then puts
     // the shared state back and destroys what the test made.
     private static void Run(Action test, bool feedback = true, bool ghost = true, bool localEnd = true)

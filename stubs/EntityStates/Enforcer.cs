@@ -59,8 +59,6 @@ namespace EntityStates.Enforcer
             }
         }
 
-        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Vehicle;
-
         // The dash's sound and loop animation.
         protected void OnVehicleEnteredState() => ShieldDashAnimation.Play(characterBody, "ShieldTackleLoop");
     }
