@@ -42,6 +42,7 @@ public class EnforcerPatchTests
         Assert.IsType<Idle>(machine.state);
         int layer = animator.GetLayerIndex("FullBody, Override");
         Assert.Equal(Animator.StringToHash("ShieldTackleExit"), animator.GetCurrentAnimatorStateInfo(layer).shortNameHash);
+        // The late answer takes up the stranded enter, so no later test pairs with it.
         Arrive(stranded, stranded.transform.position);
     }, ghost: false);
 
@@ -51,6 +52,7 @@ public class EnforcerPatchTests
         CharacterBody body = Enforcer(new Vector3(2000f, 0f, 0f));
         body.characterDirection.forward = new Vector3(0f, 0.6f, 0.8f);
         body.characterMotor.velocity = new Vector3(3f, 5f, 20f);
+        // 20 m/s along the flattened facing, for min(U, cap) = 0.05 s, then 0.1 s up to a wall at 1.8 m.
         PatchConfig.StartLeadCapSeconds.Value = 0.05f;
         Assert.Equal(1.0f, Dash(body).positionFromAuthority.z, 3);
 
@@ -86,6 +88,7 @@ public class EnforcerPatchTests
         VehicleSeat seat = Arrive(body, body.transform.position);
         EntityStateMachine vehicle = seat.GetComponent<EntityStateMachine>();
         Host.Run(0.1f);
+        // Seated at z = 0 while the server's vehicle ended 1 m on; the exit glides there in 0.15 s.
         vehicle.SetState(new VehicleShieldDashExit(body, new Vector3(4000f, 0f, 1f)));
         seat.SetPassenger(null);
         Assert.Equal(0f, body.transform.position.z, 4);
@@ -106,12 +109,14 @@ public class EnforcerPatchTests
         int from = Host.Lines().Length;
         CharacterBody body = Enforcer(new Vector3(5000f, 0f, 0f));
         ProxyShieldDash dash = Dash(body);
+        // The lead (12 m/s x U), then the curve 1.2 -> 0.4 x 10 m/s over the 0.5 s dash.
         Assert.Equal(1.2f, dash.positionFromAuthority.z, 3);
         Host.Run(0.1f);
         Assert.Equal(1.2f, body.transform.position.z, 2);
         Host.Run(0.1f);
         Assert.Equal(2.31f, body.transform.position.z, 2);
 
+        // The seat at 1.2 m does not snap the body back; it blends there over U.
         Arrive(body, dash.positionFromAuthority);
         Host.Run(1f / 60f);
         Assert.Equal(2.31f, body.transform.position.z, 2);
@@ -133,6 +138,7 @@ public class EnforcerPatchTests
         EntityStateMachine machine = dash.outer;
         Host.Run(0.2f);
         VehicleSeat seat = Arrive(body, dash.positionFromAuthority);
+        // The ghost's motion (U + 0.5 s) ends at 0.6 s: the body leaves the seat and the dash.
         Host.Run(0.5f);
         Assert.Null(body.currentVehicle);
         Assert.IsType<Idle>(machine.state);
@@ -140,6 +146,7 @@ public class EnforcerPatchTests
         Vector3 end = body.transform.position;
         Assert.Equal(5.13f, end.z, 2);
 
+        // The server, still seating the body, ends its dash 0.4 m further on.
         seat.SetPassenger(body.gameObject);
         seat.GetComponent<EntityStateMachine>().SetState(new VehicleShieldDashExit(body, end + new Vector3(0f, 0f, 0.4f)));
         seat.SetPassenger(null);
