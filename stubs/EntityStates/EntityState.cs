@@ -9,12 +9,6 @@ namespace EntityStates
     public enum InterruptPriority
     {
         Any,
-        Skill,
-        PrioritySkill,
-        Pain,
-        Frozen,
-        Vehicle,
-        Death,
     }
 
     public struct SerializableEntityStateType
