@@ -30,7 +30,6 @@ namespace EntityStates
         public EntityStateMachine outer;
 
         public float fixedAge { get; protected set; }
-        public float age { get; protected set; }
 
         // True when this process has effective authority over the machine's object.
         public bool isAuthority => outer && Util.HasEffectiveAuthority(outer.networkIdentity);
@@ -50,8 +49,6 @@ namespace EntityStates
         }
 
         public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
-
-        public virtual void Update() => age += Time.deltaTime;
 
         // Called on the state being left, with the state that replaces it.
         public virtual void ModifyNextState(EntityState nextState)

@@ -71,7 +71,6 @@ namespace RoR2
     public enum TeamIndex
     {
         None = -1,
-        Neutral,
         Player,
         Monster,
     }

@@ -92,22 +92,20 @@ namespace RoR2
 
             state?.FixedUpdate();
         }
-
-        private void Update() => state?.Update();
     }
 
     public class NetworkStateMachine : NetworkBehaviour
     {
         private EntityStateMachine[] stateMachines = Array.Empty<EntityStateMachine>();
 
-        // Sent messages in order: the machine index and the state's type, for the host to read.
-        public System.Collections.Generic.List<(int Index, Type State)> Sent { get; } = new System.Collections.Generic.List<(int, Type)>();
-
         internal int IndexOf(EntityStateMachine machine) => Array.IndexOf(stateMachines, machine);
 
         private void Awake() => stateMachines = GetComponents<EntityStateMachine>();
 
+        // Sends the machine's new state to the server; the stand-in has no server, so nothing leaves.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SendSetEntityState(int stateMachineIndex) => Sent.Add((stateMachineIndex, stateMachines[stateMachineIndex].state.GetType()));
+        public void SendSetEntityState(int stateMachineIndex)
+        {
+        }
     }
 }

@@ -12,7 +12,6 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        Left,
         Center,
     }
 

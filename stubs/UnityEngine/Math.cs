@@ -210,7 +210,6 @@ namespace UnityEngine
         }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color red => new Color(1f, 0f, 0f, 1f);
 
         public static bool operator ==(Color left, Color right) =>
             Math.Abs(left.r - right.r) < 1e-5f && Math.Abs(left.g - right.g) < 1e-5f

@@ -76,8 +76,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
-
         // A direct child with that name, or null.
         public Transform Find(string childName)
         {
