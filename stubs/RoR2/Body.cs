@@ -117,7 +117,6 @@ namespace RoR2
         private List<Snapshot> snapshots = new List<Snapshot>();
 
         public float interpolationDelay = 0.1f;
-        public bool transmitsUpdates { get; private set; }
 
         // Host side: a position update arrives from the server.
         public void PushSnapshot(float serverTime, Vector3 position)
@@ -129,7 +128,10 @@ namespace RoR2
             }
         }
 
-        public void SetTransmitUpdatesAuthority(bool value) => transmitsUpdates = value;
+        // Whether this client sends the body's position; the stand-in has no server to send to.
+        public void SetTransmitUpdatesAuthority(bool value)
+        {
+        }
     }
 
     // Hurt boxes in a cone around a direction, nearest first.

@@ -15,7 +15,6 @@ namespace RoR2
     public sealed class VehicleSeat : MonoBehaviour
     {
         public Transform seatPosition;
-        public Transform exitPosition;
         public bool disablePassengerMotor;
         public bool handleExitTeleport = true;
         public SerializableEntityStateType passengerState;
@@ -42,11 +41,6 @@ namespace RoR2
             {
                 previousBody.currentVehicle = null;
                 SetMotorEnabled(previous, true);
-                if (handleExitTeleport && exitPosition)
-                {
-                    previous.GetComponent<KinematicCharacterMotor>()?.SetPosition(exitPosition.position);
-                }
-
                 onPassengerExit?.Invoke(previous);
             }
 

@@ -26,7 +26,6 @@ namespace UnityEngine
     {
         public float distance { get; set; }
         public Vector3 point { get; set; }
-        public Collider collider { get; set; }
     }
 
     public abstract class Collider : Component
@@ -145,7 +144,7 @@ namespace UnityEngine
                 if (distance <= maxDistance && distance < best)
                 {
                     best = distance;
-                    hitInfo = new RaycastHit { distance = distance, point = origin + (unit * distance), collider = collider };
+                    hitInfo = new RaycastHit { distance = distance, point = origin + (unit * distance) };
                 }
             }
 
