@@ -68,10 +68,6 @@ public static class RoOIntegration
                     ModSettingsManager.AddOption(new ColorOption(color,
                         new ColorOptionConfig { name = name, description = description, category = category }));
                     break;
-                case ConfigEntry<int> whole when range is AcceptableValueRange<int> intRange:
-                    ModSettingsManager.AddOption(new IntSliderOption(whole,
-                        new IntSliderConfig { name = name, description = description, category = category, min = intRange.MinValue, max = intRange.MaxValue }));
-                    break;
                 default:
                     continue;
             }

@@ -37,12 +37,6 @@ namespace RiskOfOptions.OptionConfigs
         public float max;
     }
 
-    public sealed class IntSliderConfig : BaseOptionConfig
-    {
-        public int min;
-        public int max;
-    }
-
     public sealed class ColorOptionConfig : BaseOptionConfig
     {
     }
@@ -74,13 +68,6 @@ namespace RiskOfOptions.Options
     public sealed class SliderOption : BaseOption
     {
         public SliderOption(ConfigEntry<float> configEntry, SliderConfig config) : base(configEntry, config)
-        {
-        }
-    }
-
-    public sealed class IntSliderOption : BaseOption
-    {
-        public IntSliderOption(ConfigEntry<int> configEntry, IntSliderConfig config) : base(configEntry, config)
         {
         }
     }
