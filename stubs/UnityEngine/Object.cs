@@ -201,8 +201,6 @@ namespace UnityEngine
             }
         }
 
-        internal IEnumerable<Component> Components => components;
-
         internal void RemoveComponent(Component component) => components.Remove(component);
 
         internal void WakeIfActive()
