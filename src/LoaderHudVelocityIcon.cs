@@ -199,8 +199,8 @@ namespace RoR2LatencyMod
 
             // 色块箭头：箭杆 + 两段斜向箭头。
             arrowShaft = CreateArrowPart("Shaft", new Vector2(ArrowShaftLength, ArrowShaftWidth), new Vector2(-2f, 0f), 0f);
-            arrowHeadUpper = CreateArrowPart("HeadUpper", new Vector2(ArrowHeadLength, ArrowShaftWidth), new Vector2(12f, 4f), 45f);
-            arrowHeadLower = CreateArrowPart("HeadLower", new Vector2(ArrowHeadLength, ArrowShaftWidth), new Vector2(12f, -4f), -45f);
+            arrowHeadUpper = CreateArrowPart("HeadUpper", new Vector2(ArrowHeadLength, ArrowShaftWidth), new Vector2(12f, 4f), -45f);
+            arrowHeadLower = CreateArrowPart("HeadLower", new Vector2(ArrowHeadLength, ArrowShaftWidth), new Vector2(12f, -4f), 45f);
 
             EnsureIconLoaded();
             // Chosen once when the visual is built.

@@ -200,6 +200,9 @@ public class LoaderHudTests
             Image shaft = arrow.Find("Shaft").GetComponent<Image>();
             // The icon sprite when there is one, else the colour-block arrow.
             Assert.Equal((true, withSprite, !withSprite), (arrow.gameObject.activeSelf, icon.enabled && icon.sprite == sprite, shaft.enabled));
+            // The heads close on the tip ahead of the shaft: the upper one slopes down to it, the lower one up.
+            double Slope(string head) => Math.Sin(arrow.Find(head).localEulerAngles.z * Mathf.Deg2Rad);
+            Assert.True(Slope("HeadUpper") < 0 && Slope("HeadLower") > 0);
             // Screen velocity (-5, 5): 135 degrees. 7.07 m/s: visibility 0.2866; aim dot 0.7071 gives (0.2929, 1, 0).
             Assert.Equal(135f, arrow.localEulerAngles.z, 0.01f);
             AssertColor(new Color(0.2929f, 1f, 0f, 0.2866f), withSprite ? icon.color : shaft.color);
