@@ -504,9 +504,9 @@ namespace RoR2LatencyMod
         // runs a hair behind the authored dash, this snap still rides the ghost's faster synced clock.
         public static double HandoffDistanceLimit(double predictedTravelMeters)
         {
-            // The limit is floored at 30 m, and negative predictions count as 0. For example, 10 m
-            // predicted gives 30 m and 40 m predicted gives 42.5 m.
-            return Math.Max(
+            // The limit is capped at 30 m, and negative predictions count as 0. For example, 10 m
+            // predicted gives 12.5 m and 40 m predicted gives 30 m.
+            return Math.Min(
                 MaxHandoffDistanceMeters,
                 Math.Max(0.0, predictedTravelMeters) + HandoffMarginMeters);
         }

@@ -125,6 +125,14 @@ public class EnforcerPatchTests
         Host.Run(0.06f);
         Assert.Equal(1.2f, body.transform.position.z, 3);
         Assert.Contains(Host.Lines().Skip(from), line => line.Contains("EnforcerGhostDash: handoff done"));
+
+        // A seat 20 m past the reported start lies beyond the predicted travel plus margin: the ghost ends.
+        CharacterBody far = Enforcer(new Vector3(5100f, 0f, 0f));
+        Vector3 start = Dash(far).positionFromAuthority;
+        Host.Run(0.2f);
+        Arrive(far, start + new Vector3(0f, 0f, 20f));
+        Host.Run(1f / 60f);
+        Assert.Contains(Host.Lines().Skip(from), line => line.Contains("EnforcerGhostDash: seat too far"));
     }, localEnd: false);
 
     [Fact]

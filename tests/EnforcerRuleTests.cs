@@ -81,8 +81,9 @@ public class EnforcerRuleTests
     }
 
     [Theory]
-    [InlineData(30.0, 10.0, 30.0, false)]
-    [InlineData(42.6, 40.0, 42.5, true)]
+    [InlineData(12.5, 10.0, 12.5, false)]
+    [InlineData(23.0, 10.0, 12.5, true)]
+    [InlineData(30.1, 40.0, 30.0, true)]
     public void HandoffIsATeleportPastThePredictedTravelPlusMarginOrThirtyMetres(double distance, double predicted, double limit,
         bool teleport)
     {
@@ -93,7 +94,7 @@ public class EnforcerRuleTests
     [Theory]
     [InlineData(11.0, 0.0, 10.0, true)]
     [InlineData(11.0, NaN, 10.0, true)]
-    [InlineData(11.0, 5.0, 10.0, false)]
+    [InlineData(11.0, 9.0, 10.0, false)]
     public void ExitSmoothingJudgesATeleportByThePredictionOrElseTheFallback(double distance, double predicted, double fallback,
         bool teleport)
     {
@@ -176,7 +177,7 @@ public class EnforcerRuleTests
     [InlineData(true, true, -0.1, 5.2, false)]
     [InlineData(true, true, NaN, 5.2, false)]
     [InlineData(true, true, 31.0, 5.2, false)]
-    [InlineData(true, true, 31.0, 40.0, true)]
+    [InlineData(true, true, 29.0, 40.0, true)]
     public void VanillaExitIsAbsorbedOnlyAfterTheLocalEndOfTheSameBodyWithinTheHandoffLimit(bool fired, bool sameBody,
         double residual, double predicted, bool absorb)
     {
