@@ -364,9 +364,9 @@ namespace RoR2LatencyMod
             {
                 try
                 {
-                    // Only captured entries whose flag differs from the recorded original are
-                    // written.
-                    if (!entry.Captured || entry.Controller == null ||
+                    // Only captured, supported entries whose flag differs from the recorded
+                    // original are written.
+                    if (!entry.Captured || entry.Unsupported || entry.Controller == null ||
                         entry.Controller.allowPrediction == entry.OriginalAllowPrediction)
                     {
                         continue;
