@@ -146,10 +146,12 @@ namespace RoR2LatencyMod
             }
             else
             {
+                // A provider that stopped returning a list leaves its text behind, so that counts
+                // as a change too.
+                dirty = cachedExternal != null || Tracker.Version != cachedVersion || bodyId != cachedBodyId || count != cachedCount;
                 // Reset so a provider that returns a list again later is treated as new.
                 cachedExternal = null;
                 cachedExternalCount = -1;
-                dirty = Tracker.Version != cachedVersion || bodyId != cachedBodyId || count != cachedCount;
                 if (dirty) records = Tracker.Snapshot(bodyId, count);
             }
 
