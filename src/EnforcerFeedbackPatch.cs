@@ -293,7 +293,7 @@ namespace RoR2LatencyMod
                 timeoutSeconds = PredictionMath.ExtendStuckTimeout(
                     timeoutSeconds,
                     TimeoutRttSeconds(),
-                    FeedbackFallbackMaxSeconds?.Invoke() ?? 3.0f);
+                    FeedbackFallbackMaxSeconds?.Invoke() ?? PredictionMath.MaxStuckTimeoutSeconds);
             }
             if (elapsed < timeoutSeconds) return;
 
@@ -379,7 +379,7 @@ namespace RoR2LatencyMod
             float configured = FeedbackFallbackSeconds?.Invoke() ?? 0f;
             // Example: a configured 0.5 returns 0.5 s regardless of round trip.
             if (configured > 0f) return configured;
-            float max = FeedbackFallbackMaxSeconds?.Invoke() ?? 3.0f;
+            double max = FeedbackFallbackMaxSeconds?.Invoke() ?? PredictionMath.MaxStuckTimeoutSeconds;
             return PredictionMath.StuckTimeout(rtt, max);
         }
 

@@ -476,7 +476,7 @@ namespace RoR2LatencyMod
 
             Diag?.Info($"{Tag}: ghost armed state={state.GetType().Name} "
                 + $"pos=({start.x:F2},{start.y:F2},{start.z:F2}) U={oneWay:F3}s RTT={2.0 * oneWay:F3}s "
-                + $"cap={0.25:F2}s "
+                + $"cap={PredictionMath.StartLeadCapSeconds:F2}s "
                 + $"timeout={ghost.TimeoutSecondsCached:F2}s timeoutRTT={ghost.TimeoutRttCached:F3}s {Latency.Describe()} "
                 + $"speed/direction resolved on first step (after ModifyNextState/OnEnter).");
         }
@@ -552,7 +552,7 @@ namespace RoR2LatencyMod
             ghost.Initialized = true;
 
             // Converts radians to degrees, for the trace line only.
-            float pitch = Mathf.Asin(Mathf.Clamp(direction.y, -1f, 1f)) * 57.29578f;
+            float pitch = Mathf.Asin(Mathf.Clamp(direction.y, -1f, 1f)) * Mathf.Rad2Deg;
             Diag?.Info($"{Tag}: ghost init state={ghost.BodyState.GetType().Name} "
                 + $"dir=({horizontal.x:F2},{horizontal.z:F2}) horizontalScale={horizontalScale:F3} "
                 + $"pitch={pitch:F1}deg speedCoeff={speedCoefficient:F2}m/s initialSpeed={ghost.InitialSpeed:F2}m/s "
@@ -692,7 +692,7 @@ namespace RoR2LatencyMod
             if (!(fixedTimeoutSeconds?.Invoke() > 0f))
             {
                 timeoutSeconds = PredictionMath.ExtendStuckTimeout(timeoutSeconds,
-                    TimeoutRttSeconds(), timeoutMaxSeconds?.Invoke() ?? 3f);
+                    TimeoutRttSeconds(), timeoutMaxSeconds?.Invoke() ?? PredictionMath.MaxStuckTimeoutSeconds);
             }
             // A seated body whose ghost belongs to the local-end owner reaches this point with a
             // vehicle and is not timed out here.
@@ -861,7 +861,7 @@ namespace RoR2LatencyMod
             ghost.HoldStartTime = UnityEngine.Time.time;
             ghost.BlendFrom = ghostPosition;
             ghost.LastApplied = ghostPosition;
-            ghost.HoldTimeoutSeconds = PredictionMath.HoldTimeout(TimeoutRttSeconds(), timeoutMaxSeconds?.Invoke() ?? 3f);
+            ghost.HoldTimeoutSeconds = PredictionMath.HoldTimeout(TimeoutRttSeconds(), timeoutMaxSeconds?.Invoke() ?? PredictionMath.MaxStuckTimeoutSeconds);
 
             Diag?.Info($"{Tag}: handoff begin after {elapsed:F2}s (U={ghost.OneWay:F3}s) "
                 + $"ghost=({ghostPosition.x:F2},{ghostPosition.z:F2}) seat=({seatPosition.x:F2},{seatPosition.z:F2}) "
@@ -1081,7 +1081,7 @@ namespace RoR2LatencyMod
         double TimeoutSeconds(double rtt)
         {
             float configured = fixedTimeoutSeconds?.Invoke() ?? 0f;
-            return configured > 0f ? configured : PredictionMath.StuckTimeout(rtt, timeoutMaxSeconds?.Invoke() ?? 3f);
+            return configured > 0f ? configured : PredictionMath.StuckTimeout(rtt, timeoutMaxSeconds?.Invoke() ?? PredictionMath.MaxStuckTimeoutSeconds);
         }
 
         // The estimator's timeout round trip, or 0 without one.

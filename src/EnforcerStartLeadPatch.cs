@@ -188,7 +188,7 @@ namespace RoR2LatencyMod
             }
             // The configured cap is clamped to [0, 0.25] s. Example: latency 0.08 s with cap 0.1
             // gives input 0.08. Latency 0.3 s with cap 0.2 gives input 0.2.
-            double capSeconds = Math.Min(Math.Max(0f, StartLeadCapSeconds?.Invoke() ?? 0f), 0.25);
+            double capSeconds = Math.Min(Math.Max(0f, StartLeadCapSeconds?.Invoke() ?? 0f), PredictionMath.StartLeadCapSeconds);
             double input = Math.Min(Math.Max(0d, u), capSeconds);
             double raw = PredictionMath.StartLead(baseSpeed, input);
             // The raycast runs only when there is a meaningful distance to probe. Infinity means

@@ -211,7 +211,7 @@ namespace RoR2LatencyMod
             // observed horizontal speed before using it for lead.
             double horizontalForScale = new Vector2(estimate.Velocity.x, estimate.Velocity.z).magnitude;
             double dampenedVertical = PredictionMath.ClampVerticalSpeed(
-                estimate.Velocity.y, horizontalForScale, 0.35);
+                estimate.Velocity.y, horizontalForScale, PredictionMath.AimLeadVerticalFraction);
             Vector3 leadVelocity = new Vector3(
                 estimate.Velocity.x,
                 (float)dampenedVertical,
@@ -226,7 +226,7 @@ namespace RoR2LatencyMod
             bool applied = true;
 
             CharacterNetworkTransform targetTransform = targetBody.GetComponent<CharacterNetworkTransform>();
-            double interpolationDelay = targetTransform ? targetTransform.interpolationDelay : 0.2;
+            double interpolationDelay = targetTransform ? targetTransform.interpolationDelay : PredictionMath.DefaultInterpolationSeconds;
             // For example, a target 30 m away with a 60 m/s projectile gives 0.5 s of flight.
             double flightSeconds = targetDistance / projectileSpeed;
 
@@ -447,14 +447,14 @@ namespace RoR2LatencyMod
         /// The index is marked resolved only once the catalog lookup succeeds. Until then the
         /// lookup repeats on every call and no body counts as Loader.
         /// </summary>
-        private static BodyIndex loaderBodyIndex = (BodyIndex)(-1);
+        private static BodyIndex loaderBodyIndex = BodyIndex.None;
         private static bool loaderBodyIndexResolved;
         private static bool IsLoaderBody(CharacterBody body)
         {
             if (!loaderBodyIndexResolved)
             {
                 loaderBodyIndex = BodyCatalog.FindBodyIndex(LoaderBodyName);
-                loaderBodyIndexResolved = loaderBodyIndex != (BodyIndex)(-1);
+                loaderBodyIndexResolved = loaderBodyIndex != BodyIndex.None;
             }
 
             return loaderBodyIndexResolved && body.bodyIndex == loaderBodyIndex;

@@ -472,7 +472,7 @@ namespace RoR2LatencyMod
             double elapsed = Time.time - watch.EnterTime;
             // Without a timeout estimate the RTT is 0. Without a cap delegate the cap is 3 s.
             double timeout = PredictionMath.StuckTimeout(TimeoutRttSeconds(),
-                LoaderHookFallbackMaxSeconds != null ? LoaderHookFallbackMaxSeconds() : 3.0);
+                LoaderHookFallbackMaxSeconds != null ? LoaderHookFallbackMaxSeconds() : PredictionMath.MaxStuckTimeoutSeconds);
             if (elapsed < timeout)
             {
                 return;
@@ -672,11 +672,11 @@ namespace RoR2LatencyMod
         private double EffectiveOwnExtraSeconds()
         {
             double rawMargin = FlyTimeoutMarginSeconds != null ? FlyTimeoutMarginSeconds() : 0.0;
-            double rawMax = FlyTimeoutExtraMaxSeconds != null ? FlyTimeoutExtraMaxSeconds() : 4.0;
+            double rawMax = FlyTimeoutExtraMaxSeconds != null ? FlyTimeoutExtraMaxSeconds() : PredictionMath.MaxFlyTimeoutExtraSeconds;
             // Margin and cap are both floored at 0, and the cap itself is held to at most 4 s. For
             // example, margin 5 with cap 6 gives min(5, 4) = 4 s, and a negative margin gives 0. A
             // null margin delegate means 0 and a null cap delegate means 4.
-            return Math.Min(Math.Max(0.0, rawMargin), Math.Min(Math.Max(0.0, rawMax), 4.0));
+            return Math.Min(Math.Max(0.0, rawMargin), Math.Min(Math.Max(0.0, rawMax), PredictionMath.MaxFlyTimeoutExtraSeconds));
         }
 
         private static double BaseDurationSeconds(ProjectileGrappleController grapple)

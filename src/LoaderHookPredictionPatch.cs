@@ -606,7 +606,7 @@ namespace RoR2LatencyMod
 
         private double FeedbackCapSeconds()
         {
-            return feedbackFallbackMaxSeconds != null ? feedbackFallbackMaxSeconds() : 3;
+            return feedbackFallbackMaxSeconds != null ? feedbackFallbackMaxSeconds() : PredictionMath.MaxStuckTimeoutSeconds;
         }
     }
 }

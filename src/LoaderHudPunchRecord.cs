@@ -194,7 +194,7 @@ namespace RoR2LatencyMod
                 if (file == null) return;
                 recordCount = file.Bind(ConfigSection, CountKey, 3,
                     new ConfigDescription(LabelTable.Get("hud.desc.punchCount", LabelLanguageProbe.Current),
-                        new AcceptableValueRange<int>(1, 10)));
+                        new AcceptableValueRange<int>(LoaderHudPunchRecordMath.MinRecordCount, LoaderHudPunchRecordMath.MaxRecordCount)));
             }
             catch (Exception exception)
             {
