@@ -158,12 +158,10 @@ namespace RoR2LatencyMod
 
         // SetState(vehicle dash state) executes on the client as the arrival
         // event.
-        private static void VehicleStateArrivalPrefix(object __instance, EntityStates.EntityState newState)
+        private static void VehicleStateArrivalPrefix(EntityStateMachine __instance, EntityStates.EntityState newState)
         {
             var self = instance;
             if (self == null || newState == null) return;
-            // Only SetState uses this prefix, so __instance is an EntityStateMachine.
-            var machine = (EntityStateMachine)__instance;
             var newType = newState.GetType();
             bool isDash = self.vehicleDashStateTypes.Contains(newType);
             bool isExit = newState is EntityStates.Enforcer.VehicleShieldDashExit;
@@ -171,16 +169,16 @@ namespace RoR2LatencyMod
             {
                 self.Guard(() =>
                 {
-                    self.LogVehicleStateArrival(machine, newState);
+                    self.LogVehicleStateArrival(__instance, newState);
                     // Exit marking runs before SafeRestoreAfterStateExit below. A vanilla exit
                     // that ends the proxy state therefore sets VanillaExitSeen before the restore
                     // decides whether to play the local exit animation.
-                    if (isExit) self.MarkVanillaExitIfNeeded(machine, newState);
+                    if (isExit) self.MarkVanillaExitIfNeeded(__instance, newState);
                 });
             }
             // Runs for every SetState, not only vehicle states, and outside Guard with its own
             // catch. As a prefix it still sees the outgoing state in machine.state.
-            self.SafeRestoreAfterStateExit(machine, newState);
+            self.SafeRestoreAfterStateExit(__instance, newState);
         }
 
         private static void SeatPassengerPostfix(VehicleSeat __instance, GameObject newPassengerBodyObject)

@@ -587,9 +587,9 @@ namespace RoR2LatencyMod
         {
             CharacterBody body = ghost.Body;
             CharacterDirection direction = body.characterDirection;
-            // The bool cast is Unity's destroyed-object test, so a destroyed direction component
-            // leaves the heading unchanged.
-            if (!(bool)direction || direction.forward.sqrMagnitude < 1E-06f)
+            // Unity's bool conversion is its destroyed-object test, so a destroyed direction
+            // component leaves the heading unchanged.
+            if (!direction || direction.forward.sqrMagnitude < 1E-06f)
             {
                 return;
             }
@@ -1045,13 +1045,12 @@ namespace RoR2LatencyMod
         // value reads as "not seen".
         static bool VehicleStateSeen(GhostState ghost)
         {
-            bool value = false;
             // Any reflection exception reads as "not seen".
             try
             {
                 return ghost.VehicleEnteredField != null
                     && ghost.VehicleEnteredField.GetValue(ghost.BodyState) is bool flag
-                    && (value = flag);
+                    && flag;
             }
             catch (Exception)
             {

@@ -321,8 +321,6 @@ namespace RoR2LatencyMod
             }
 
             double ownExtra = EffectiveOwnExtraSeconds();
-            bool rulerFix = loaderRulerFixEnabled == true;
-            bool rulerInstalled = loaderRulerPresent;
             double deadline = CurrentFlyDeadlineSeconds(baseDuration);
 
             float age = (float)fixedAgeProperty.GetValue(state);
@@ -355,7 +353,7 @@ namespace RoR2LatencyMod
             var machine = outerField.GetValue(state) as EntityStateMachine;
             // Act only while this FlyState is still the machine's current state. Otherwise a
             // transition already taken elsewhere would be overwritten by ReturnState.
-            if (machine == null || (object)machine.state != state)
+            if (machine == null || machine.state != state)
             {
                 return;
             }
@@ -365,7 +363,7 @@ namespace RoR2LatencyMod
             Diag?.Info($"{Tag}: FlyState deadline reached after {age:F3}s "
                 + $"(base={baseDuration:F3}s ownExtra={ownExtra:F3}s deadline={deadline:F3}s "
                 + $"stuckSyncGrace={PredictionMath.StuckSyncGraceSeconds(CurrentOneWayLatencySeconds()):F3}s "
-                + $"rulerPresent={rulerInstalled} rulerFix={(rulerFix ? "on" : "off")}, "
+                + $"rulerPresent={loaderRulerPresent} rulerFix={(loaderRulerFixEnabled == true ? "on" : "off")}, "
                 + $"hook never stuck locally) -> ReturnState.");
         }
 

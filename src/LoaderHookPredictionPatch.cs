@@ -438,7 +438,7 @@ namespace RoR2LatencyMod
                 var prefab = __instance.projectilePrefab;
                 var entry = self.FindHookPrefab(prefab);
                 // False when the prefab is not a listed hook or its controller was never captured.
-                var allowFlag = entry?.Controller != null ? entry.Controller.allowPrediction : false;
+                var allowFlag = entry?.Controller != null && entry.Controller.allowPrediction;
                 self.Diag?.Info("LoaderHookPrediction: FireHook enter prefab='" + (prefab != null ? prefab.name : "<null>") + "' " +
                     $"ours={(entry != null ? "yes" : "no")} allowPrediction={allowFlag} " +
                     $"original={(entry != null ? entry.OriginalAllowPrediction.ToString() : "?")}.");
@@ -599,9 +599,8 @@ namespace RoR2LatencyMod
 
         private double CurrentRoundTripSeconds()
         {
-            double roundTrip;
             // With no estimate, the round trip counts as 0 and the timeout falls to its floor.
-            return Latency != null && Latency.TryGetTimeoutRoundTrip(out roundTrip) ? roundTrip : 0;
+            return Latency != null && Latency.TryGetTimeoutRoundTrip(out double roundTrip) ? roundTrip : 0;
         }
 
         private double FeedbackCapSeconds()

@@ -279,7 +279,7 @@ namespace RoR2LatencyMod
                 if (!RecordingEnabled || __instance == null || __result.hitCount <= 0) return;
                 CharacterBody body = BodyOf(__instance);
                 if (body == null || !body.hasAuthority) return;
-                Tracker.ObserveSlam(body.GetInstanceID(), (double)Time.timeAsDouble, true);
+                Tracker.ObserveSlam(body.GetInstanceID(), Time.timeAsDouble, true);
             }
             catch (Exception exception) { FaultHook(exception); }
         }
@@ -292,7 +292,7 @@ namespace RoR2LatencyMod
                 if (!RecordingEnabled || instance == null) return;
                 CharacterBody body = BodyOf(instance);
                 if (body == null || !body.hasAuthority) return;
-                Tracker.TryRecordHit(body.GetInstanceID(), (double)Time.timeAsDouble);
+                Tracker.TryRecordHit(body.GetInstanceID(), Time.timeAsDouble);
             }
             catch (Exception exception) { FaultHook(exception); }
         }
