@@ -525,11 +525,11 @@ namespace RoR2LatencyMod
 
             float speedBoost = (float)speedBoostByType[ghost.BodyState.GetType()].GetValue(ghost.BodyState);
             float baseMove = ghost.Body.baseMoveSpeed;
-            float sprintMultiply = ghost.Body.sprintingSpeedMultiplier;
+            float sprintMultiplier = ghost.Body.sprintingSpeedMultiplier;
             // The floor of 1 keeps moveRatio finite when the base speed or the sprint multiplier
             // is zero or tiny.
-            float loweredMove = Mathf.Max(baseMove * sprintMultiply, 1f);
-            float moveRatio = ghost.Body.moveSpeed / loweredMove;
+            float baseSprintSpeed = Mathf.Max(baseMove * sprintMultiplier, 1f);
+            float moveRatio = ghost.Body.moveSpeed / baseSprintSpeed;
             Type vehicleStateType = ProxyToVehicleState[ghost.BodyState.GetType()];
 
             // A speedBoost of 0 keeps the override coefficient, and 1 scales it fully by

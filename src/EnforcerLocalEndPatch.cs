@@ -543,9 +543,9 @@ namespace RoR2LatencyMod
             if (motor == null) return;
             motor.velocity = Vector3.zero;
             motor.rootMotion = Vector3.zero;
-            var vehicle = motorProperty.GetValue(motor);
-            if (vehicle != null && baseVelocityField != null)
-                baseVelocityField.SetValue(vehicle, Vector3.zero);
+            var kinematicMotor = motorProperty.GetValue(motor);
+            if (kinematicMotor != null && baseVelocityField != null)
+                baseVelocityField.SetValue(kinematicMotor, Vector3.zero);
         }
 
         /// <summary>

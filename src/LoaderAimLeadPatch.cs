@@ -397,13 +397,13 @@ namespace RoR2LatencyMod
             int newest = snapshots.Count - 1;
             // This assumes the list runs oldest to newest, so the last three entries are the most
             // recent motion.
-            CharacterNetworkTransform.Snapshot oldestPair = snapshots[newest - 2];
+            CharacterNetworkTransform.Snapshot oldest = snapshots[newest - 2];
             CharacterNetworkTransform.Snapshot middle = snapshots[newest - 1];
             CharacterNetworkTransform.Snapshot latest = snapshots[newest];
 
             // Both snapshot intervals must fall in (1 ms, 500 ms]. This rejects duplicate or
             // out-of-order server times and stale gaps before dividing by them.
-            float previousDt = middle.serverTime - oldestPair.serverTime;
+            float previousDt = middle.serverTime - oldest.serverTime;
             float latestDt = latest.serverTime - middle.serverTime;
             if (previousDt <= 0.001f || latestDt <= 0.001f || previousDt > 0.5f || latestDt > 0.5f)
             {
@@ -411,7 +411,7 @@ namespace RoR2LatencyMod
                 return false;
             }
 
-            Vector3 previousVelocity = (middle.position - oldestPair.position) / previousDt;
+            Vector3 previousVelocity = (middle.position - oldest.position) / previousDt;
             // For example, moving 0.5 m between snapshots 50 ms apart gives 10 m/s.
             Vector3 velocity = (latest.position - middle.position) / latestDt;
             double speed = velocity.magnitude;

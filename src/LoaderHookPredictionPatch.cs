@@ -96,7 +96,7 @@ namespace RoR2LatencyMod
             var fireHookOnEnter = AccessTools.Method(typeof(EntityStates.Loader.FireHook), "OnEnter");
             var runAwake = AccessTools.Method(typeof(Run), "Awake");
             var grappleType = AccessTools.TypeByName("RoR2.Projectile.ProjectileGrappleController");
-            var assignBsm = grappleType == null
+            var assignHookReference = grappleType == null
                 ? null
                 : AccessTools.Method(grappleType, "AssignHookReferenceToBodyStateMachine");
             var grappleFixedUpdate = grappleType == null ? null : AccessTools.Method(grappleType, "FixedUpdate");
@@ -107,13 +107,13 @@ namespace RoR2LatencyMod
             // Any missing member throws before anything is patched, so the hooks are applied
             // either all together or not at all.
             if (fireClient == null || clientReceived == null || fireHookOnEnter == null || runAwake == null ||
-                assignBsm == null || grappleFixedUpdate == null || hookCloneStart == null || fireHookOnExit == null)
+                assignHookReference == null || grappleFixedUpdate == null || hookCloneStart == null || fireHookOnExit == null)
             {
                 throw new MissingMemberException(
                     "LoaderHookPrediction members missing: " +
                     $"FireProjectileClient={fireClient != null}, OnClientProjectileReceived={clientReceived != null}, " +
                     $"FireHook.OnEnter={fireHookOnEnter != null}, Run.Awake={runAwake != null}, " +
-                    $"AssignHookReferenceToBodyStateMachine={assignBsm != null}, " +
+                    $"AssignHookReferenceToBodyStateMachine={assignHookReference != null}, " +
                     $"ProjectileGrappleController.FixedUpdate={grappleFixedUpdate != null}, " +
                     $"ProjectileController.Start={hookCloneStart != null}, " +
                     $"FireHook.OnExit={fireHookOnExit != null}");
@@ -129,7 +129,7 @@ namespace RoR2LatencyMod
                 postfix: new HarmonyMethod(typeof(LoaderHookPredictionPatch), nameof(FireHookOnEnterPostfix)));
             harmony.Patch(runAwake,
                 prefix: new HarmonyMethod(typeof(LoaderHookPredictionPatch), nameof(RunAwakePrefix)));
-            harmony.Patch(assignBsm,
+            harmony.Patch(assignHookReference,
                 prefix: new HarmonyMethod(typeof(LoaderHookPredictionPatch), nameof(SkipPredictedHookAssignmentPrefix)));
             harmony.Patch(hookCloneStart,
                 postfix: new HarmonyMethod(typeof(LoaderHookPredictionPatch), nameof(TrackPredictedHookPostfix)));

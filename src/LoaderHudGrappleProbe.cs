@@ -55,10 +55,10 @@ internal static class LoaderHudGrappleProbe
             cached = null;
             // A linear scan of every tracked projectile, where the first grapple owned by the body
             // wins.
-            var hooks = InstanceTracker.GetInstancesList<ProjectileController>();
-            for (int i = 0; i < hooks.Count; i++)
+            var projectiles = InstanceTracker.GetInstancesList<ProjectileController>();
+            for (int i = 0; i < projectiles.Count; i++)
             {
-                ProjectileController projectile = hooks[i];
+                ProjectileController projectile = projectiles[i];
                 if (!projectile || projectile.owner != body.gameObject)
                 {
                     continue;

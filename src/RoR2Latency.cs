@@ -447,7 +447,7 @@ public sealed class Plugin : BaseUnityPlugin
         PatchConfig.Bind(Config);
         Latency = GameLatency.Create();
         // Enforcer patches share this measured estimator, while Loader patches use Latency.
-        var latencyEstimator = GameLatency.CreateEnforcer(
+        var enforcerLatency = GameLatency.CreateEnforcer(
             new MeasuredRttEstimator(),
             () => 2.0 * PatchConfig.InitialLatencyCapSeconds.Value);
         var log = new DiagLog(Logger.LogInfo, Logger.LogWarning, () => Time.time, 1d);
@@ -462,14 +462,14 @@ public sealed class Plugin : BaseUnityPlugin
             new LoaderAimLeadPatch(PatchConfig.Toggle(PatchConfig.LoaderAimLead), PatchConfig.Read(PatchConfig.AimLeadStrength),
                 PatchConfig.Read(PatchConfig.AimLeadMaxSeconds), log, Latency),
             new EnforcerFeedbackPatch(PatchConfig.Toggle(PatchConfig.EnforcerFeedback), PatchConfig.Read(PatchConfig.FeedbackFallbackTimeout),
-                PatchConfig.Read(PatchConfig.FeedbackFallbackMaxSeconds), log, latencyEstimator),
+                PatchConfig.Read(PatchConfig.FeedbackFallbackMaxSeconds), log, enforcerLatency),
             new EnforcerStartLeadPatch(PatchConfig.Toggle(PatchConfig.EnforcerStartLead), PatchConfig.Read(PatchConfig.StartLeadCapSeconds),
-                PatchConfig.Read(PatchConfig.StartLeadMaxMeters), log, latencyEstimator),
+                PatchConfig.Read(PatchConfig.StartLeadMaxMeters), log, enforcerLatency),
             new EnforcerDashLengthPatch(PatchConfig.Read(PatchConfig.EnforcerDashLengthMultiplier), log),
-            new EnforcerExitSmoothingPatch(PatchConfig.Toggle(PatchConfig.EnforcerExitSmoothing), PatchConfig.Read(PatchConfig.ExitSmoothSeconds), log, latencyEstimator),
+            new EnforcerExitSmoothingPatch(PatchConfig.Toggle(PatchConfig.EnforcerExitSmoothing), PatchConfig.Read(PatchConfig.ExitSmoothSeconds), log, enforcerLatency),
             new EnforcerGhostDashPatch(PatchConfig.Toggle(PatchConfig.EnforcerGhostDash), PatchConfig.Read(PatchConfig.FeedbackFallbackTimeout),
-                PatchConfig.Read(PatchConfig.FeedbackFallbackMaxSeconds), log, latencyEstimator),
-            new EnforcerLocalEndPatch(PatchConfig.Toggle(PatchConfig.EnforcerLocalEnd), log, latencyEstimator),
+                PatchConfig.Read(PatchConfig.FeedbackFallbackMaxSeconds), log, enforcerLatency),
+            new EnforcerLocalEndPatch(PatchConfig.Toggle(PatchConfig.EnforcerLocalEnd), log, enforcerLatency),
         ];
         new SkillPatchInstaller(Logger.LogInfo, GameLatency.IsNetworkServerActive, patches).InstallAll();
         // RiskOfOptions registration waits for game load. It runs now if loading is already
