@@ -54,8 +54,8 @@ namespace RoR2LatencyMod
         // A routed climb end also flips hookState to idle locally; without a floor the
         // remote hook can clear that next frame and drop right before the top. Scale with RTT,
         // like the drop late catch-up net, and honor vanilla only once it reports the hook gone.
-        // Measured fall-off-wall on v7 627a9a0 logs: 0.415/0.490/0.730/0.738/0.798 s; 1.05-1.27 s
-        // on late-dash ledges (158d530a, 8d8517e3 logs). 2.5 s clears both bands; the 3 s cap
+        // Measured fall-off-wall: 0.415/0.490/0.730/0.738/0.798 s; 1.05-1.27 s
+        // on late-dash ledges. 2.5 s clears both bands; the 3 s cap
         // bounds spurious floors, which the consumer's own expiry and telemetry close out anyway.
         public const double MinLocalEndLatchSeconds = 2.5;
 
@@ -555,7 +555,7 @@ namespace RoR2LatencyMod
             return startTime + Math.Max(0.0, FiniteOrZero(oneWaySeconds)) + Math.Max(0.0, FiniteOrZero(dashSeconds));
         }
 
-        // On the grip-to-landing-zone target class (issue #2) red's authoritative dash tends to end
+        // On the grip-to-landing-zone target class red's authoritative dash tends to end
         // short of green's animated end, and vanilla then snaps green onto red's authoritative
         // end -- a visible rubberband back. Red measures just over one one-way latency whenever its
         // dash out-travels green's predicted length, so the divergence itself is the signal: the
