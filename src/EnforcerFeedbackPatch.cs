@@ -177,7 +177,7 @@ namespace RoR2LatencyMod
                 });
             }
             // Runs for every SetState, not only vehicle states, and outside Guard with its own
-            // catch. As a prefix it still sees the outgoing state in machine.state.
+            // catch. As a prefix it still sees the outgoing state in __instance.state.
             self.SafeRestoreAfterStateExit(__instance, newState);
         }
 
